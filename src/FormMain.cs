@@ -425,15 +425,15 @@ namespace NpgsqlTeszt1
                             bool folyamatosTeljesites;
 
                             //dátumok
-                            if (!DateTime.TryParseExact(dr["kelte"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                            if (!DateTime.TryParseExact(dr["kelte"].ToString(), "G", null,
                                 System.Globalization.DateTimeStyles.None, out invoiceIssueDate))
                                 textBoxEredmeny.AppendText(string
                                     .Format("{0} számú számla kelte nem értelmezhető dátumként", dr["bizonylatszam"].ToString())+Environment.NewLine);
-                            if (!DateTime.TryParseExact(dr["telj_datum"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                            if (!DateTime.TryParseExact(dr["telj_datum"].ToString(), "G", null,
                                 System.Globalization.DateTimeStyles.None, out invoiceDeliveryDate))
                                 textBoxEredmeny.AppendText(string
                                     .Format("{0} számú számla teljesítés dátuma nem értelmezhető dátumként", dr["bizonylatszam"].ToString()) + Environment.NewLine);
-                            if (!DateTime.TryParseExact(dr["fiz_hatarido"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                            if (!DateTime.TryParseExact(dr["fiz_hatarido"].ToString(), "G", null,
                                 System.Globalization.DateTimeStyles.None, out paymentDate))
                                 textBoxEredmeny.AppendText(string
                                     .Format("{0} számú számla fizetési határideje nem értelmezhető dátumként", dr["bizonylatszam"].ToString()) + Environment.NewLine);
@@ -444,12 +444,12 @@ namespace NpgsqlTeszt1
                                                              & dr["folyamatos_idoszak2"].ToString() != "";
                             if (folyamatosTeljesites)
                             {
-                                if (!DateTime.TryParseExact(dr["folyamatos_idoszak1"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                                if (!DateTime.TryParseExact(dr["folyamatos_idoszak1"].ToString(), "G", null,
                                       System.Globalization.DateTimeStyles.None, out invoiceDeliveryPeriodStart))
                                     textBoxEredmeny.AppendText(string
                                         .Format("{0} számú számla folyamatos_idoszak1 nem értelmezhető dátumként", dr["bizonylatszam"].ToString()) + Environment.NewLine);
 
-                                if (!DateTime.TryParseExact(dr["folyamatos_idoszak2"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                                if (!DateTime.TryParseExact(dr["folyamatos_idoszak2"].ToString(), "G", null,
                                       System.Globalization.DateTimeStyles.None, out invoiceDeliveryPeriodEnd))
                                     textBoxEredmeny.AppendText(string
                                         .Format("{0} számú számla folyamatos_idoszak2 nem értelmezhető dátumként", dr["bizonylatszam"].ToString()) + Environment.NewLine);
@@ -540,7 +540,7 @@ namespace NpgsqlTeszt1
                                                 currencyCode = dr["deviza_nev"].ToString(),
                                                 exchangeRate = decimal.Parse(dr["deviza_arfolyam"].ToString()),
                                                 selfBillingIndicator = false,
-                                                paymentMethod = PaymentMethodType.TRANSFER,
+                                                paymentMethod = FizetesmodFajta(int.Parse(dr["fizetesmod_kod"].ToString())),
                                                 paymentDate = paymentDate,
                                                 cashAccountingIndicator = false,
                                                 invoiceAppearance = InvoiceAppearanceType.PAPER,
@@ -611,7 +611,7 @@ namespace NpgsqlTeszt1
 
                                                 // If the original delivery date does not parse,
                                                 // lineDeliveryDate is DateTime.MinValue.
-                                                bool value = DateTime.TryParseExact(dr2["eredeti_szallito_telj_datum"].ToString(), "yyyy.MM.dd. H:mm:ss", null,
+                                                bool value = DateTime.TryParseExact(dr2["eredeti_szallito_telj_datum"].ToString(), "G", null,
                                                 System.Globalization.DateTimeStyles.None, out lineDeliveryDate);
 
                                                 //invoice tételek
