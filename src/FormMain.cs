@@ -43,6 +43,8 @@ namespace NpgsqlTeszt1
         string database;
         string user;
         string password;
+        string infoCenterUser;
+        string infoCenterPassword;
 
         long tulajdonos_elesitett;
 
@@ -59,7 +61,7 @@ namespace NpgsqlTeszt1
         /// </summary>
         public void FendalorNaplozas()
         {
-            string stringConnection = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "InfoCenter_Data", "InfoCenterUser", "<infocenter-password>");
+            string stringConnection = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "InfoCenter_Data", infoCenterUser, infoCenterPassword);
             using (NpgsqlConnection con = new NpgsqlConnection(stringConnection))
             {
                 con.Open();
@@ -239,6 +241,8 @@ namespace NpgsqlTeszt1
             database = myIni.ReadString("DataBase", "Database");
             user = myIni.ReadString("DataBase", "User");
             password = myIni.ReadString("DataBase", "Password");
+            infoCenterUser = myIni.ReadString("InfoCenter", "User");
+            infoCenterPassword = myIni.ReadString("InfoCenter", "Password");
         }
 
         /// <summary>
