@@ -146,7 +146,7 @@ namespace NpgsqlTeszt1
         /// </summary>
         private PaymentMethodType FizetesmodFajta(int fizmod_kod)
         {
-            string stringConnection = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data", "demo", "<demo-password>");
+            string stringConnection = PostgresHelper.GetConnectionString(host, port, database, user, password);
             using (NpgsqlConnection con = new NpgsqlConnection(stringConnection))
             {
                 con.Open();
@@ -174,7 +174,7 @@ namespace NpgsqlTeszt1
         /// </summary>
         private string MennyisegiEgyseg(int mee_kod)
         {
-            string stringConnection = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data", "demo", "<demo-password>");
+            string stringConnection = PostgresHelper.GetConnectionString(host, port, database, user, password);
             using (NpgsqlConnection con = new NpgsqlConnection(stringConnection))
             {
                 con.Open();
@@ -308,7 +308,7 @@ namespace NpgsqlTeszt1
 
         private int kuldendoSzamlakSzama()
         {
-            string stringConnection = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data", "demo", "<demo-password>");
+            string stringConnection = PostgresHelper.GetConnectionString(host, port, database, user, password);
             using (NpgsqlConnection con = new NpgsqlConnection(stringConnection))
             {
                 con.Open();

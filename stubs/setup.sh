@@ -2,8 +2,9 @@
 # Stand-in setup for the two PostgreSQL databases the program works on: the ERP's demo_data and
 # the vendor's central InfoCenter_Data. Installs what is missing, starts this machine's
 # PostgreSQL 15, creates the roles and databases with the names and passwords that
-# src/FormMain.cs and src/KerRend.ini use, loads the stand-in schemas beside this file, and maps
-# pg.vendor.example to this machine. Run as root; running it again does no harm.
+# src/FormMain.cs and src/KerRend.ini use, and demo_data_teszt, the tests' ERP database; loads the
+# stand-in schemas beside this file, and maps pg.vendor.example to this machine. Run as root;
+# running it again does no harm.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 
@@ -33,6 +34,7 @@ create_database() {
 }
 
 create_database demo_data demo '<demo-password>' "$here/erp_schema.sql"
+create_database demo_data_teszt demo '<demo-password>' "$here/erp_schema.sql"
 create_database InfoCenter_Data InfoCenterUser '<infocenter-password>' "$here/central_schema.sql"
 
 grep -q '[[:space:]]pg\.vendor\.example' /etc/hosts || echo '127.0.0.1 pg.vendor.example' >> /etc/hosts

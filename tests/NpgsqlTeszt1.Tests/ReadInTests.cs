@@ -17,12 +17,14 @@ namespace NpgsqlTeszt1.Tests
     /// <summary>
     /// Runs the "Adatok beolvasása" button's handler against the stand-in databases, which each
     /// test empties and fills with its own rows. They run in the program's home culture, whose
-    /// dates print as "2018. 05. 14. 0:00:00".
+    /// dates print as "2018. 05. 14. 0:00:00". The ini names demo_data_teszt, and demo_data stays
+    /// empty, so that nothing is read from a database that the ini does not name.
     /// </summary>
     public class ReadInTests : IDisposable
     {
         const string OwnerTaxNumber = "12345676-2-41";
-        static readonly string Erp = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data", "demo", "<demo-password>");
+        static readonly string Erp = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data_teszt", "demo", "<demo-password>");
+        static readonly string Demo = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "demo_data", "demo", "<demo-password>");
         static readonly string Central = PostgresHelper.GetConnectionString("pg.vendor.example", 5432, "InfoCenter_Data", "InfoCenterUser", "<infocenter-password>");
 
         readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
@@ -31,9 +33,13 @@ namespace NpgsqlTeszt1.Tests
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo("hu-HU");
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            File.Copy("KerRend.ini", @"e:\Vendor\OnlineSzamla\NpgsqlTeszt1\NpgsqlTeszt1\bin\Debug\KerRend.ini", true);
+            File.WriteAllText(@"e:\Vendor\OnlineSzamla\NpgsqlTeszt1\NpgsqlTeszt1\bin\Debug\KerRend.ini",
+                File.ReadAllText("KerRend.ini").Replace("Database=demo_data", "Database=demo_data_teszt"));
             File.Delete("invoice2.xml");
-            Sql(Erp, "TRUNCATE tulajdonos, bizonylatszoveg, raktar_mozgas, bizonylatszoveg_fej, raktar_mozgas_fej, afa_kulcs, fizetesmod, mennyisegi_egyseg");
+            foreach (string erp in new[] { Erp, Demo })
+            {
+                Sql(erp, "TRUNCATE tulajdonos, bizonylatszoveg, raktar_mozgas, bizonylatszoveg_fej, raktar_mozgas_fej, afa_kulcs, fizetesmod, mennyisegi_egyseg");
+            }
             Sql(Central, "TRUNCATE kr_2007_nav_kliens_info, kr_2007_nav_szamla_kuldes");
             Sql(Erp, "INSERT INTO tulajdonos (nev1, adoszam, elesitett) VALUES (:p0, :p1, 1)", "Szállító Kft.", OwnerTaxNumber);
         }
