@@ -526,7 +526,7 @@ namespace NpgsqlTeszt1
                                                     Item = new SimpleAddressType()
                                                     {
                                                         city = dr["telepules"].ToString(),
-                                                        postalCode = dr["postacim_iszam"].ToString(),
+                                                        postalCode = dr["iszam"].ToString(),
                                                         additionalAddressDetail = dr["cim"].ToString()
                                                     },
                                                 },

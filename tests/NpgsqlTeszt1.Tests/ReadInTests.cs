@@ -84,7 +84,7 @@ namespace NpgsqlTeszt1.Tests
             Sql(Erp, @"UPDATE raktar_mozgas_fej SET kelte = :p0, telj_datum = :p1, fiz_hatarido = :p2, folyamatos_idoszak1 = :p3, folyamatos_idoszak2 = :p4,
                        fizetesmod_kod = 7, netto_arbevetel_vegosszeg = 300, afa_arbevetel_vegosszeg = 27, afa_arbevetel_vegosszeg_huf = 27",
                 new DateTime(2018, 5, 14), new DateTime(2018, 5, 15), new DateTime(2018, 5, 29), new DateTime(2018, 4, 1), new DateTime(2018, 4, 30));
-            Sql(Erp, @"UPDATE bizonylatszoveg_fej SET partner_telepules = 'Szeged', partner_postacim_iszam = '6720', partner_cim = 'Kárász u. 2.', kiallito_sorok = :p0",
+            Sql(Erp, @"UPDATE bizonylatszoveg_fej SET partner_iszam = '6720', partner_telepules = 'Szeged', partner_postacim_iszam = '1111', partner_cim = 'Kárász u. 2.', kiallito_sorok = :p0",
                 string.Join(Environment.NewLine, "Név:  Szállító Kft.", "Tel.: 1", "Cím:  1051 Budapest", "U: Fő utca 1."));
             Sql(Erp, "INSERT INTO fizetesmod (kod, bankkartya, keszpenzes, halasztott_fizetesu) VALUES (7, 0, 1, 0)");
             Sql(Erp, "INSERT INTO mennyisegi_egyseg (kod, lang_0000040e) VALUES (2, 'db')");
