@@ -341,9 +341,9 @@ namespace NpgsqlTeszt1
             // The ninth character (index 8) is the VAT code and must be 1, 2 or 3.
             if (cAdo[8] != '1' && cAdo[8] != '2' && cAdo[8] != '3') return -3;
             int MegyeKod = int.Parse(cAdo.Substring(9, 2));
-            // Accepted county codes are 02 to 20, 43, 44 and 51. Any other two-digit value returns
+            // Accepted county codes are 02 to 20, 22 to 44 and 51. Any other two-digit value returns
             // -4.
-            if ((MegyeKod <= 1 || MegyeKod >= 21) && (MegyeKod <= 42 || MegyeKod >= 45) && MegyeKod != 51) return -4;
+            if ((MegyeKod <= 1 || MegyeKod >= 21) && (MegyeKod <= 21 || MegyeKod >= 45) && MegyeKod != 51) return -4;
             // MegyeKod is reused here as the running weighted sum for the check digit.
             MegyeKod = 0;
             for (int i = 0; i < 7; i++)
