@@ -84,10 +84,10 @@ namespace NpgsqlTeszt1
                 }
                 else
                 {
-                    NpgsqlCommand commandInsert = new NpgsqlCommand(@"UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) 
+                    NpgsqlCommand commandUpdate = new NpgsqlCommand(@"UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) 
                                           WHERE adoszam = :adoszam", con);
-                    commandInsert.Parameters.AddWithValue("adoszam", tulajdonos_adoszam);
-                    commandInsert.ExecuteNonQuery();
+                    commandUpdate.Parameters.AddWithValue("adoszam", tulajdonos_adoszam);
+                    commandUpdate.ExecuteNonQuery();
                 }
 
                 string stringConnection2 = PostgresHelper.GetConnectionString(host, port, database, user, password);
@@ -299,7 +299,7 @@ namespace NpgsqlTeszt1
                 NpgsqlCommand command = new NpgsqlCommand(@"UPDATE raktar_mozgas_fej SET nav_kuldendo = 1 
                                  WHERE ((bizonylat_fajta = 5) OR (bizonylat_fajta = 18) OR (bizonylat_fajta = 16)) 
                                    AND ((afa_arbevetel_vegosszeg_huf > 10000) OR (nav_kuldendo = 0)) 
-                                   AND (nav_uzenet_kod = 0)", con); ;
+                                   AND (nav_uzenet_kod = 0)", con);
                 command.ExecuteNonQuery();
 
                 con.Close();
@@ -331,7 +331,7 @@ namespace NpgsqlTeszt1
             // Validates a Hungarian tax number and returns 0 when it passes. Each failure has its
             // own code: -1 wrong length, -2 not numeric, -3 bad VAT digit, -4 bad county code, -5
             // bad check digit.
-            int[] Slotszor = new int[] { 9, 7, 3, 1 };
+            int[] Szorzok = new int[] { 9, 7, 3, 1 };
             // Whitespace and hyphens are removed first, so "12345678-1-12" is checked as the 11
             // digits "12345678112".
             cAdo = Regex.Replace(cAdo, @"\s|-", "");
@@ -350,7 +350,7 @@ namespace NpgsqlTeszt1
             {
                 // The first seven digits are weighted 9,7,3,1,9,7,3. For example, 1234567 gives
                 // 9+14+9+4+45+42+21 = 144.
-                MegyeKod += int.Parse(cAdo[i].ToString()) * Slotszor[i % 4];
+                MegyeKod += int.Parse(cAdo[i].ToString()) * Szorzok[i % 4];
             }
             // The eighth digit must equal (10 - sum % 10) % 10. With a sum of 144 that is
             // (10-4)%10 = 6, and a sum ending in 0 needs a check digit of 0.
@@ -471,16 +471,16 @@ namespace NpgsqlTeszt1
                                     int kiallito_sor_nr = 0;
                                     // Empty lines are dropped before counting, so a blank line
                                     // shifts which text counts as lines 1, 3 and 4.
-                                    foreach (string payload in dr["kiallito_sorok"].ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                                    foreach (string kiallito_sor in dr["kiallito_sorok"].ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                                     {
                                         kiallito_sor_nr++;
                                         // Line 1 holds the issuer name from character 6 onward.
                                         // Line 3 holds a 4-character postal code at positions 6 to
                                         // 9 and the town from position 11. Line 4 holds the street
                                         // from position 3. A shorter line throws.
-                                        if (kiallito_sor_nr == 1) kiallito_nev1 = payload.Substring(6);
-                                        if (kiallito_sor_nr == 3) { kiallito_iszam = payload.Substring(6,4); kiallito_telepules = payload.Substring(6+5); }
-                                        if (kiallito_sor_nr == 4) kiallito_utca = payload.Substring(3);
+                                        if (kiallito_sor_nr == 1) kiallito_nev1 = kiallito_sor.Substring(6);
+                                        if (kiallito_sor_nr == 3) { kiallito_iszam = kiallito_sor.Substring(6,4); kiallito_telepules = kiallito_sor.Substring(6+5); }
+                                        if (kiallito_sor_nr == 4) kiallito_utca = kiallito_sor.Substring(3);
                                     }
 
                                     var invoice2 = new Invoice();
@@ -508,7 +508,7 @@ namespace NpgsqlTeszt1
                                                         additionalAddressDetail = kiallito_utca
                                                     },
                                                 },
-                                                individualExemption = tulajdonos_adoszam_2 == "1" ? true : false //kistermelőor esetén true
+                                                individualExemption = tulajdonos_adoszam_2 == "1" //kistermelőor esetén true
                                             },
                                             customerInfo = new CustomerInfoType()
                                             {
@@ -615,7 +615,7 @@ namespace NpgsqlTeszt1
 
                                                 // If the original delivery date does not parse,
                                                 // lineDeliveryDate is DateTime.MinValue.
-                                                bool value = DateTime.TryParseExact(dr2["eredeti_szallito_telj_datum"].ToString(), "G", null,
+                                                DateTime.TryParseExact(dr2["eredeti_szallito_telj_datum"].ToString(), "G", null,
                                                 System.Globalization.DateTimeStyles.None, out lineDeliveryDate);
 
                                                 //invoice tételek
@@ -773,12 +773,12 @@ namespace NpgsqlTeszt1
 
                                     invoice2.Item = myInvoice;
 
-                                    System.Xml.Serialization.XmlSerializer serializerXXX = new System.Xml.Serialization.XmlSerializer(typeof(Invoice));
+                                    XmlSerializer serializer = new XmlSerializer(typeof(Invoice));
                                     // Written to the current working directory with
                                     // FileMode.Create, which overwrites an earlier invoice2.xml.
                                     using (FileStream fs = new FileStream("invoice2.xml", FileMode.Create))
                                     {
-                                        serializerXXX.Serialize(fs, invoice2);
+                                        serializer.Serialize(fs, invoice2);
                                     }
                                     textBoxEredmeny.AppendText("invoice2.xml kész." + Environment.NewLine);
                                 }
